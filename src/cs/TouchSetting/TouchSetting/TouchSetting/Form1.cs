@@ -63,9 +63,9 @@ namespace TouchSetting {
 
         //new rs232c internal driver is changed since 2016/7/20
         private Boolean isNew232InternalDriver() {
-            DateTime nTimeBindind = new DateTime(2016, 7, 20);
+            DateTime nNewDriverTime = new DateTime(2016, 7, 20);
             DateTime nImageTime = MainBoard.GetImageVersion();
-            if (nImageTime > nTimeBindind)
+            if (nImageTime > nNewDriverTime)
                 return true;
             else 
                 return false;
