@@ -183,14 +183,14 @@ namespace TouchSetting {
 
         private int getCalPairCount(string calData) {
             int i;
-            int nCarriageCnt = 0;
+            int nCommaCnt = 0;
 
             for (i = 0; i < calData.Length; i++) {
                 if (calData[i] == ',')
-                    nCarriageCnt++;
+                    nCommaCnt++;
             }
 
-            return nCarriageCnt;
+            return nCommaCnt;
         }
 
         private bool checkAndShowDllNotExist() {
@@ -233,7 +233,7 @@ namespace TouchSetting {
         private Boolean getAndSaveUSBTouchData() {
             int nExternalType = 0;
             string driverName, oldCalData, calData;
-            int nNewCalDataCarriageCnt, nOldCalDataCarriageCount;
+            int nNewCalDataPairCnt, nOldCalDataPairCount;
 
             //check external touch type
             if (radioButton_RS232C_Touch.Checked)
@@ -273,9 +273,9 @@ namespace TouchSetting {
                 //setting new calibration data
                 oldCalData = RegistryTool.LoadConfig(Registry.LocalMachine, "HARDWARE", "DEVICEMAP\\TOUCH", "OldCalData", "");
                 calData = RegistryTool.LoadConfig(Registry.LocalMachine, "HARDWARE", "DEVICEMAP\\TOUCH", "CalibrationData", "");
-                nNewCalDataCarriageCnt = (checkBox_UseUSB_Touch.Checked && !radioButton_RS232C_LOCAL.Checked) ? 4 : 5;
-                nOldCalDataCarriageCount = getCalPairCount(oldCalData);
-                if (nNewCalDataCarriageCnt != nOldCalDataCarriageCount) {
+                nNewCalDataPairCnt = (checkBox_UseUSB_Touch.Checked && !radioButton_RS232C_LOCAL.Checked) ? 4 : 5;
+                nOldCalDataPairCount = getCalPairCount(oldCalData);
+                if (nNewCalDataPairCnt != nOldCalDataPairCount) {
                     if (radioButton_RS232C_LOCAL.Checked && checkBox_UseUSB_Touch.Checked)
                         oldCalData = "1035,1061 475,473 1609,477 1603,1637 469,1642";
                     else
