@@ -293,13 +293,13 @@ namespace TouchSetting {
         }
 
         private Boolean getAndSaveChipTouchData() {
-            int nExternalType = 0;
+            int nTouchSelection = 0;
             int nChipType;
 
             if (checkBox_UseUSB_Touch.Checked && !radioButton_RS232C_LOCAL.Checked)
                 return false;
 
-            nExternalType = (radioButton_ManualSelection.Checked ? 1 : 0);
+            nTouchSelection = (radioButton_ManualSelection.Checked ? 1 : 0);
             if (checkBox_UseUSB_Touch.Checked && radioButton_RS232C_LOCAL.Checked) {
                 nChipType = 2;
             }
@@ -308,13 +308,13 @@ namespace TouchSetting {
             }
 
             //check chip touch use setting.
-            if (nTouchSelectionOld == nExternalType &&
+            if (nTouchSelectionOld == nTouchSelection &&
                 nChipOldType == nChipType &&
                 nComPortOldNo == (int)numericUpDown_ComPort.Value && 
                 nSensitivityOldVal == (int)numericUpDown_Sensitivity.Value)
                 return false;
             else {
-                RegistryTool.SaveConfig(Registry.CurrentUser, "GALVEFEN", "TOUCH", "ManualDetect", nExternalType);
+                RegistryTool.SaveConfig(Registry.CurrentUser, "GALVEFEN", "TOUCH", "ManualDetect", nTouchSelection);
                 RegistryTool.SaveConfig(Registry.CurrentUser, "GALVEFEN", "TOUCH", "chipType", nChipType);
                 if (nChipType == 2) {
                     RegistryTool.SaveConfig(Registry.CurrentUser, "GALVEFEN", "TOUCH", "ComPortNo", (int)numericUpDown_ComPort.Value);
