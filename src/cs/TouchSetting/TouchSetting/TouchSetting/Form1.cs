@@ -221,8 +221,7 @@ namespace TouchSetting {
 
         private void saveSerialTouchDataToReg() {
             if (checkBox_UseUSB_Touch.Checked && radioButton_RS232C_Touch.Checked) {
-                int nNumericValue = Convert.ToInt32(numericUpDown_ComPort.Value);
-                RegistryTool.SaveConfig(Registry.LocalMachine, "DRIVERS", "BuiltIn\\TouchKit1", "Context", nNumericValue);
+                RegistryTool.SaveConfig(Registry.LocalMachine, "DRIVERS", "BuiltIn\\TouchKit1", "Context", Convert.ToInt32(numericUpDown_ComPort.Value));
                 RegistryTool.SaveConfig(Registry.LocalMachine, "DRIVERS", "BuiltIn\\TouchKit1", "Dll", "TouchKit.dll");
             }
             else {
@@ -327,7 +326,7 @@ namespace TouchSetting {
         private void button_TouchSetAndReset_Click(object sender, EventArgs e) {
             getAndSaveUSBTouchData();
             getAndSaveChipTouchData();
-            String resetpath = String.Format("\\Tools\\PowerReset.exe");
+            String resetpath = "\\Tools\\PowerReset.exe";
             if (File.Exists(resetpath)) {
                 System.Diagnostics.Process.Start(resetpath, "");
             }
